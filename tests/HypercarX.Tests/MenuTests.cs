@@ -1,0 +1,40 @@
+using UnityEngine;
+using Xunit;
+
+namespace HypercarX.Tests
+{
+    public class MenuTests
+    {
+        [Fact]
+        public void StartShowsMainMenuOverAttractRace()
+        {
+            Game.Start();
+            var screen = Game.Screen();
+            Assert.Contains("HYPERCAR-X DRIVE", screen);
+            foreach (var b in new[] { "SINGLE PLAYER", "2 PLAYERS", "SPECTATE", "GARAGE", "LEADERBOARD", "SETTINGS", "QUIT" })
+                Assert.Contains(b, screen);
+
+            var drivers = Object.FindObjectsByType<AIDriver>(FindObjectsSortMode.None);
+            Assert.Equal(3, drivers.Length);
+            var start = drivers[0].transform.position;
+            Game.Do("wait 6");
+            Assert.True(Vector3.Distance(start, drivers[0].transform.position) > 50f);
+            var cam = Object.FindFirstObjectByType<ChaseCamera>();
+            Assert.Equal(3, cam.mode);
+            Assert.Equal(drivers[0].transform, cam.target);
+        }
+
+        [Fact]
+        public void MenuButtonsOpenTheirScreensAndBackReturns()
+        {
+            Game.Start();
+            Assert.Contains("TIME TRIAL vs YOUR GHOST", Game.Do("click SINGLE PLAYER", "screen"));
+            Assert.Contains("HYPERCAR-X DRIVE", Game.Do("click BACK", "screen"));
+            Assert.Contains("SPLIT-SCREEN FREE ROAM", Game.Do("click 2 PLAYERS", "screen"));
+            Assert.Contains("AI vs AI RACE", Game.Do("click BACK", "click SPECTATE", "screen"));
+            Assert.Equal("no button NOPE\n", Game.Do("click NOPE"));
+            Game.Do("click BACK", "click QUIT");
+            Assert.True(Host.Quitting);
+        }
+    }
+}
