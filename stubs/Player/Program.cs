@@ -13,7 +13,7 @@ public static class Player
 {
     static void Main()
     {
-        Host.PrefsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HypercarX", "prefs.json");
+        Host.PrefsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "HypercarX", "prefs.json");
         Start();
         string line;
         while (!Host.Quitting && (line = Console.ReadLine()) != null && Run(line, Console.Out)) { }

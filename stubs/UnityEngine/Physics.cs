@@ -95,7 +95,7 @@ namespace UnityEngine
             return Math.Abs(l.x) <= size.x * 0.5f && Math.Abs(l.y) <= size.y * 0.5f && Math.Abs(l.z) <= size.z * 0.5f;
         }
 
-        // Slab test in the box's own space; an origin inside the box is a hit at distance 0.
+        // Slab test in the box's own space; a ray from inside the box (a wall driven into) misses.
         internal override bool Raycast(Vector3 o, Vector3 d, float max, out float dist, out Vector3 normal)
         {
             dist = 0; normal = transform.up;
@@ -112,8 +112,7 @@ namespace UnityEngine
                 if (t1 > tin) { tin = t1; axis = a; sign = s; }
                 tout = Math.Min(tout, t2);
             }
-            if (tin > tout || tout < 0 || tin > max) return false;
-            if (tin <= 0) return true;
+            if (tin > tout || tin < 0 || tin > max) return false;
             dist = tin;
             var n = axis == 0 ? transform.right : axis == 1 ? transform.up : transform.forward;
             normal = n * sign;
@@ -196,13 +195,11 @@ namespace UnityEngine
             float sx = capX > 1e-3f ? ff.extremumSlip * demand / capX : 0f;
             float fx = Math.Abs(sx) <= ff.extremumSlip ? demand : Math.Sign(demand) * ff.stiffness * fs * Curve(ff, Math.Abs(sx));
 
-            // Across the heading: slip angle through the friction curve, no more than stops the slide.
+            // Across the heading, on its own curve as Unity's wheels do: slip angle through the friction
+            // curve, no more than stops the slide.
             var sf = sidewaysFriction;
             float sy = (float)Math.Atan2(vLat, Math.Max(Math.Abs(vLong), 1f));
             float fy = -Math.Sign(vLat) * Math.Min(sf.stiffness * fs * Curve(sf, Math.Abs(sy)), Math.Abs(vLat) * mEff / dt * 0.5f);
-
-            float cap = Math.Max(ff.stiffness, sf.stiffness) * fs, total = (float)Math.Sqrt(fx * fx + fy * fy);
-            if (total > cap && total > 0) { fx *= cap / total; fy *= cap / total; }
 
             rpm = vLong / (2f * Mathf.PI * radius) * 60f;
             spin += rpm * 6f * dt;

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using UnityEngine;
 
@@ -6,14 +7,23 @@ using UnityEngine;
 
 namespace HypercarX.Tests
 {
-    // Starts the game as the player does, on an empty scene and a fresh prefs file, and drives it
+    // Starts the game as the player does, on an empty scene and a fresh prefs folder, and drives it
     // with the player's own commands.
     static class Game
     {
+        public static string Config;
+
         public static void Start()
         {
+            Config = Path.Combine(Path.GetTempPath(), "hx-test-" + Guid.NewGuid());
+            Host.PrefsPath = Path.Combine(Config, "HypercarX", "prefs.json");
+            Reopen();
+        }
+
+        // Starts the game again on the same prefs, as a second launch would.
+        public static void Reopen()
+        {
             Host.Reset();
-            Host.PrefsPath = Path.Combine(Path.GetTempPath(), "hx-test-" + Guid.NewGuid() + ".json");
             Player.Start();
         }
 
@@ -25,5 +35,34 @@ namespace HypercarX.Tests
         }
 
         public static string Screen() => Do("screen");
+
+        // Runs the game until the screen shows the text; false if it never does.
+        public static bool WaitFor(string text, float seconds)
+        {
+            for (float t = 0; t < seconds; t += 0.5f)
+            {
+                if (Screen().Contains(text)) return true;
+                Do("wait 0.5");
+            }
+            return Screen().Contains(text);
+        }
+
+        public static CarController Car(string name) =>
+            Array.Find(UnityEngine.Object.FindObjectsByType<CarController>(FindObjectsSortMode.None), c => c.name == name);
+
+        // The player program itself, started by a user on this test's prefs folder.
+        public static string Launch(string input, params string[] args)
+        {
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            psi.ArgumentList.Add(typeof(Player).Assembly.Location);
+            foreach (var a in args) psi.ArgumentList.Add(a);
+            psi.Environment["XDG_CONFIG_HOME"] = Config;
+            using var p = Process.Start(psi);
+            p.StandardInput.Write(input);
+            p.StandardInput.Close();
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
+        }
     }
 }
