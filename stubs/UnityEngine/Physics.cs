@@ -147,7 +147,7 @@ namespace UnityEngine
         public float rpm { get; private set; }
         internal WheelHit hit;
         internal bool grounded;
-        float compression, spin, hang;
+        float spin, hang;
 
         public bool GetGroundHit(out WheelHit h) { h = hit; return grounded; }
         public void ConfigureVehicleSubsteps(float speedThreshold, int stepsBelowThreshold, int stepsAboveThreshold) { }
@@ -160,7 +160,7 @@ namespace UnityEngine
             rot = t.rotation * Quaternion.AngleAxis(steerAngle, Vector3.up) * Quaternion.AngleAxis(spin, Vector3.right);
         }
 
-        // Suspension, drive, brake and grip for one step; returns the force to apply at the contact.
+        // Suspension, drive, brake and grip for one step, applied to the body at the contact.
         internal void Simulate(Rigidbody rb, int count, float dt)
         {
             var t = transform;
@@ -168,16 +168,17 @@ namespace UnityEngine
             float reach = suspensionDistance + radius;
             if (!Physics.Raycast(anchor, -up, reach, out float dist, out Vector3 n))
             {
-                grounded = false; compression = 0; hang = suspensionDistance;
+                grounded = false; hang = suspensionDistance;
                 spin += rpm * 6f * dt;
                 return;
             }
-            float c = reach - dist, cv = (c - compression) / dt;
-            compression = c;
+            // The damper works on the body's speed along the suspension, so a kerb's step is no blow.
+            float c = reach - dist, cv = -Vector3.Dot(rb.PointVelocity(anchor), up);
             hang = Mathf.Clamp(dist - radius, 0, suspensionDistance);
             var sp = suspensionSpring;
+            float share = rb.mass * 9.81f / count, mEff = rb.mass / count;
             // The sprung weight is carried at the target position; past full travel the bump stop is stiff.
-            float fs = rb.mass * 9.81f / count + sp.spring * (Math.Min(c, suspensionDistance) - sp.targetPosition * suspensionDistance)
+            float fs = share + sp.spring * (Math.Min(c, suspensionDistance) - sp.targetPosition * suspensionDistance)
                        + sp.spring * 5f * Math.Max(0, c - suspensionDistance) + sp.damper * cv;
             fs = Math.Max(0, fs);
             Vector3 point = anchor - up * dist;
@@ -185,21 +186,25 @@ namespace UnityEngine
             Vector3 heading = Vector3.ProjectOnPlane(Quaternion.AngleAxis(steerAngle, up) * t.forward, n).normalized;
             Vector3 side = Vector3.Cross(n, heading);
             Vector3 vp = rb.PointVelocity(point);
-            float vLong = Vector3.Dot(vp, heading), vLat = Vector3.Dot(vp, side), mEff = rb.mass / count;
+            float vLong = Vector3.Dot(vp, heading), vLat = Vector3.Dot(vp, side);
 
             // Drive, then the brake up to what stops the rolling this step, never reversing it.
             float drive = motorTorque / radius, bmax = Math.Abs(brakeTorque) / radius;
             float demand = drive + Mathf.Clamp(-(vLong * mEff / dt) - drive, -bmax, bmax);
+            // Grip grows with the load, less than in proportion, as a tyre's does: a wheel that the
+            // car's weight shifts off keeps more of its grip, which keeps a braking car straight.
+            float grip = share * (float)Math.Sqrt(fs / share);
             var ff = forwardFriction;
-            float capX = ff.stiffness * fs * ff.extremumValue;
+            float capX = ff.stiffness * grip * ff.extremumValue;
             float sx = capX > 1e-3f ? ff.extremumSlip * demand / capX : 0f;
-            float fx = Math.Abs(sx) <= ff.extremumSlip ? demand : Math.Sign(demand) * ff.stiffness * fs * Curve(ff, Math.Abs(sx));
+            float fx = Math.Abs(sx) <= ff.extremumSlip ? demand : Math.Sign(demand) * ff.stiffness * grip * Curve(ff, Math.Abs(sx));
 
-            // Across the heading, on its own curve as Unity's wheels do: slip angle through the friction
-            // curve, no more than stops the slide.
+            // Across the heading grip opposes the slide (half of it each step, so that the four wheels
+            // together settle rather than overshoot), up to the load times the curve at the slip angle.
             var sf = sidewaysFriction;
             float sy = (float)Math.Atan2(vLat, Math.Max(Math.Abs(vLong), 1f));
-            float fy = -Math.Sign(vLat) * Math.Min(sf.stiffness * fs * Curve(sf, Math.Abs(sy)), Math.Abs(vLat) * mEff / dt * 0.5f);
+            float capY = sf.stiffness * grip * Curve(sf, Math.Max(Math.Abs(sy), sf.extremumSlip));
+            float fy = Mathf.Clamp(-vLat * mEff / dt * 0.5f, -capY, capY);
 
             rpm = vLong / (2f * Mathf.PI * radius) * 60f;
             spin += rpm * 6f * dt;
