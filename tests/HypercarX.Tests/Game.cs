@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using UnityEngine;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -36,15 +37,15 @@ namespace HypercarX.Tests
 
         public static string Screen() => Do("screen");
 
-        // Runs the game until the screen shows the text; false if it never does.
-        public static bool WaitFor(string text, float seconds)
+        // Runs the game until the screen matches the pattern; false if it never does.
+        public static bool WaitFor(string pattern, float seconds)
         {
-            for (float t = 0; t < seconds; t += 0.5f)
+            for (float t = 0; t < seconds; t += 0.25f)
             {
-                if (Screen().Contains(text)) return true;
-                Do("wait 0.5");
+                if (Regex.IsMatch(Screen(), pattern)) return true;
+                Do("wait 0.25");
             }
-            return Screen().Contains(text);
+            return Regex.IsMatch(Screen(), pattern);
         }
 
         public static CarController Car(string name) =>
