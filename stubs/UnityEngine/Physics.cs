@@ -269,34 +269,42 @@ namespace UnityEngine
             t.SetPositionAndRotation(com - rot * rb.centerOfMass, rot);
         }
 
-        // Box corners below the ground are pushed out and lose their speed into it, with friction.
+        // Box corners below the ground are pushed out and lose their speed into it, with friction;
+        // a few passes over the corners let them share the load.
         static void Contacts(Rigidbody rb)
         {
             foreach (var bc in rb.GetComponentsInChildren<BoxCollider>())
             {
-                if (bc.isTrigger || !bc.enabled) continue;
+                if (bc.isTrigger) continue;
                 float mu = bc.sharedMaterial ? bc.sharedMaterial.dynamicFriction : 0.6f, e = bc.sharedMaterial ? bc.sharedMaterial.bounciness : 0f;
                 float lift = 0;
+                var touching = new List<(Vector3 corner, Vector3 n)>();
                 for (int i = 0; i < 8; i++)
                 {
                     var corner = bc.transform.TransformPoint(bc.center + Vector3.Scale(bc.size * 0.5f,
                         new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
                     if (!Raycast(corner + Vector3.up * 0.5f, Vector3.down, 0.5f, out float dist, out Vector3 n)) continue;
                     lift = Math.Max(lift, 0.5f - dist);
-                    Vector3 r = corner - rb.WorldCenter, vp = rb.PointVelocity(corner);
-                    float vn = Vector3.Dot(vp, n);
-                    if (vn >= 0) continue;
-                    float j = -(1 + e) * vn / Reach(rb, r, n);
-                    Vector3 vt = vp - n * vn;
-                    Vector3 impulse = n * j;
-                    if (vt.sqrMagnitude > 1e-8f)
-                    {
-                        Vector3 td = vt.normalized;
-                        impulse -= td * Math.Min(vt.magnitude / Reach(rb, r, td), mu * j);
-                    }
-                    rb.v += impulse / rb.mass;
-                    rb.w += rb.ApplyInverseInertia(Vector3.Cross(r, impulse));
+                    touching.Add((corner, n));
                 }
+                var pushed = new float[touching.Count];
+                for (int pass = 0; pass < 4; pass++)
+                    for (int k = 0; k < touching.Count; k++)
+                    {
+                        var (corner, n) = touching[k];
+                        Vector3 r = corner - rb.WorldCenter, vp = rb.PointVelocity(corner);
+                        float vn = Vector3.Dot(vp, n);
+                        float j = Math.Max(0, pushed[k] - (pass == 0 ? 1 + e : 1) * vn / Reach(rb, r, n)) - pushed[k];
+                        pushed[k] += j;
+                        Vector3 vt = vp - n * vn, impulse = n * j;
+                        if (vt.sqrMagnitude > 1e-8f)
+                        {
+                            Vector3 td = vt.normalized;
+                            impulse -= td * Math.Min(vt.magnitude / Reach(rb, r, td), mu * pushed[k]);
+                        }
+                        rb.v += impulse / rb.mass;
+                        rb.w += rb.ApplyInverseInertia(Vector3.Cross(r, impulse));
+                    }
                 if (lift > 0) rb.transform.position += Vector3.up * lift;
             }
         }
