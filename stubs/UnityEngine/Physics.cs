@@ -62,7 +62,7 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool isTrigger, enabled = true;
+        public bool isTrigger;
         public PhysicsMaterial sharedMaterial;
         public Rigidbody attachedRigidbody
         {
@@ -120,7 +120,7 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider { public Vector3 center; public float radius = 0.5f; }
+    public class SphereCollider : Collider { }
     public class CapsuleCollider : Collider { public Vector3 center; public float radius = 0.5f, height = 2f; }
 
     public class MeshCollider : Collider
@@ -245,7 +245,7 @@ namespace UnityEngine
             {
                 if (!rb.gameObject.activeInHierarchy || rb.still > 0.5f) continue;
                 var wheels = rb.GetComponentsInChildren<WheelCollider>();
-                foreach (var wc in wheels) if (wc.enabled) wc.Simulate(rb, wheels.Length, dt);
+                foreach (var wc in wheels) wc.Simulate(rb, wheels.Length, dt);
                 Integrate(rb, dt);
                 Contacts(rb);
                 rb.force = rb.torque = Vector3.zero;
@@ -323,7 +323,7 @@ namespace UnityEngine
                     var p = other.transform.TransformPoint(other.center);
                     foreach (var trig in triggers)
                     {
-                        if (!trig.enabled || !trig.gameObject.activeInHierarchy) continue;
+                        if (!trig.gameObject.activeInHierarchy) continue;
                         if (!trig.Contains(p)) inside.Remove((trig, other));
                         else if (inside.Add((trig, other)))
                             foreach (var c in trig.gameObject.components.ToArray())
@@ -339,7 +339,7 @@ namespace UnityEngine
             foreach (var c in colliders)
             {
                 if (c.isTrigger && c is BoxCollider tb) triggers.Add(tb);
-                if (c.isTrigger || !c.enabled || !c.gameObject.activeInHierarchy || c.attachedRigidbody) continue;
+                if (c.isTrigger || !c.gameObject.activeInHierarchy || c.attachedRigidbody) continue;
                 if (c is BoxCollider) ground.Add(c);
                 else if (c is MeshCollider mc && mc.sharedMesh)
                 {

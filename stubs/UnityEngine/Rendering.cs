@@ -87,7 +87,6 @@ namespace UnityEngine
     {
         Material[] mats = new Material[1];
         bool instanced;
-        public bool enabled = true;
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
 
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { mats = new[] { value }; instanced = false; } }
@@ -144,7 +143,7 @@ namespace UnityEngine
     }
 
     public enum TextureFormat { RGB24, RGBA32 }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Repeat }
     public enum FilterMode { Point, Bilinear }
 
     public class Texture : Object
@@ -174,8 +173,8 @@ namespace UnityEngine
         public float nearClipPlane = 0.3f, farClipPlane = 1000f, fieldOfView = 60f, depth;
     }
 
-    public enum LightType { Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Directional }
+    public enum LightShadows { None, Soft }
     public class Light : Behaviour
     {
         public LightType type;
@@ -184,7 +183,7 @@ namespace UnityEngine
         public LightShadows shadows;
     }
 
-    public enum FogMode { Linear, Exponential }
+    public enum FogMode { Linear }
     public static class RenderSettings
     {
         public static Material skybox;
@@ -196,7 +195,7 @@ namespace UnityEngine
         public static Light sun;
     }
 
-    public enum ShadowQuality { Disable, HardOnly, All }
+    public enum ShadowQuality { HardOnly, All }
     public static class QualitySettings
     {
         public static int vSyncCount, antiAliasing;
@@ -204,9 +203,9 @@ namespace UnityEngine
         public static ShadowQuality shadows;
     }
 
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
     public enum ParticleSystemSimulationSpace { Local, World }
-    public enum ParticleSystemShapeType { Sphere, Cone }
+    public enum ParticleSystemShapeType { Sphere }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component

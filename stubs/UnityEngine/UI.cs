@@ -81,7 +81,7 @@ namespace UnityEngine.UI
     public class Image : Graphic { }
     public class RawImage : Graphic { public Texture texture; }
 
-    public struct ColorBlock { public Color normalColor, highlightedColor, pressedColor, selectedColor; }
+    public struct ColorBlock { public Color highlightedColor, pressedColor, selectedColor; }
 
     [RequireComponent(typeof(RectTransform))]
     public class Selectable : UIBehaviour { public ColorBlock colors; }
