@@ -74,7 +74,6 @@ namespace UnityEngine
         }
         internal override void OnAttached() { Physics.colliders.Add(this); Physics.dirty = true; }
         internal override void Kill() { base.Kill(); Physics.dirty = true; }
-        internal virtual bool Raycast(Vector3 o, Vector3 d, float max, out float dist, out Vector3 normal) { dist = 0; normal = Vector3.up; return false; }
     }
 
     public class BoxCollider : Collider
@@ -96,7 +95,7 @@ namespace UnityEngine
         }
 
         // Slab test in the box's own space; a ray from inside the box (a wall driven into) misses.
-        internal override bool Raycast(Vector3 o, Vector3 d, float max, out float dist, out Vector3 normal)
+        internal bool Raycast(Vector3 o, Vector3 d, float max, out float dist, out Vector3 normal)
         {
             dist = 0; normal = transform.up;
             Vector3 lo = Local(o), ld = transform.InverseTransformPoint(o + d) - center - lo, h = size * 0.5f;
@@ -227,7 +226,7 @@ namespace UnityEngine
         internal static readonly List<Rigidbody> bodies = new List<Rigidbody>();
         internal static readonly List<Collider> colliders = new List<Collider>();
         internal static bool dirty = true;
-        static readonly List<Collider> ground = new List<Collider>();
+        static readonly List<BoxCollider> ground = new List<BoxCollider>();
         static readonly List<BoxCollider> triggers = new List<BoxCollider>();
         static readonly Dictionary<(int, int), List<(Vector3 a, Vector3 b, Vector3 c)>> cells = new Dictionary<(int, int), List<(Vector3, Vector3, Vector3)>>();
         static readonly HashSet<(Collider, Collider)> inside = new HashSet<(Collider, Collider)>();
@@ -340,7 +339,7 @@ namespace UnityEngine
             {
                 if (c.isTrigger && c is BoxCollider tb) triggers.Add(tb);
                 if (c.isTrigger || !c.gameObject.activeInHierarchy || c.attachedRigidbody) continue;
-                if (c is BoxCollider) ground.Add(c);
+                if (c is BoxCollider box) ground.Add(box);
                 else if (c is MeshCollider mc && mc.sharedMesh)
                 {
                     var m = mc.sharedMesh;
