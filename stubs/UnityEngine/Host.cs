@@ -1,7 +1,6 @@
 // Stand-in for the Unity player loop. Host is not Unity API: the player stand-in and the tests
 // drive the game through it, one frame of 1/60 s at a time.
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -44,8 +43,7 @@ namespace UnityEngine
         static void Run(string message)
         {
             Scripts.RemoveAll(s => s.destroyed);
-            foreach (var s in Scripts.ToArray())
-                if (s.Live) { var m = MonoBehaviour.Message(s.GetType(), message); if (m != null && s.Live) m.Invoke(s, BindingFlags.DoNotWrapExceptions, null, null, null); }
+            foreach (var s in Scripts.ToArray()) if (s.Live) s.Send(message);
         }
 
         static void Resume(bool endOfFrame)
