@@ -133,11 +133,7 @@ namespace UnityEngine
             }
             var objects = new Dictionary<string, GameObject>();
             foreach (var (k, d) in docs)
-                if (d.type == "GameObject")
-                {
-                    objects[k] = new GameObject(d.f["m_Name"]);
-                    if (d.f.TryGetValue("m_IsActive", out var a) && a == "0") objects[k].SetActive(false);
-                }
+                if (d.type == "GameObject") objects[k] = new GameObject(d.f["m_Name"]);
             GameObject root = null;
             foreach (var (k, d) in docs)
             {
