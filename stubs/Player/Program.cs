@@ -3,7 +3,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Text.RegularExpressions;
 using HypercarX;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -51,7 +50,7 @@ public static class Player
                 break;
             case "screen":
                 foreach (var t in Canvas().GetComponentsInChildren<Text>())
-                    if (t.enabled && t.text != "") output.WriteLine(Plain(t.text));
+                    if (Host.Shown(t) is string shown) output.WriteLine(shown);
                 break;
             default: output.WriteLine("unknown command " + parts[0]); break;
         }
@@ -59,7 +58,6 @@ public static class Player
     }
 
     static Canvas Canvas() => UnityEngine.Object.FindFirstObjectByType<Canvas>();
-    static string Plain(string s) => Regex.Replace(s, @"</?(b|i|color|size)(=[^>]*)?>", "");
 
     // The first active control whose label starts with the text.
     static T Find<T>(string label) where T : Component
@@ -68,7 +66,7 @@ public static class Player
         foreach (var c in Canvas().GetComponentsInChildren<T>())
         {
             var t = c.GetComponentInChildren<Text>();
-            if (t != null && t.enabled && Plain(t.text).StartsWith(label)) return c;
+            if (t != null && Host.Shown(t) is string shown && shown.StartsWith(label)) return c;
         }
         return null;
     }

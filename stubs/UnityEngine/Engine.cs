@@ -72,7 +72,7 @@ namespace UnityEngine
         {
             var lines = new List<string>();
             var canvas = Object.FindFirstObjectByType<Canvas>();
-            if (canvas) foreach (var t in canvas.GetComponentsInChildren<UI.Text>()) if (t.enabled && t.text != "") lines.Add(UI.Text.Plain(t.text));
+            if (canvas) foreach (var t in canvas.GetComponentsInChildren<UI.Text>()) if (Host.Shown(t) is string s) lines.Add(s);
             File.WriteAllLines(Path.ChangeExtension(path, ".txt"), lines);
         }
     }

@@ -1,6 +1,7 @@
 // Stand-in for the Unity player loop. Host is not Unity API: the player stand-in and the tests
 // drive the game through it, one frame of 1/60 s at a time.
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
@@ -16,6 +17,10 @@ namespace UnityEngine
 
         public static bool Quitting;
         public static string PrefsPath { get => prefsPath; set { prefsPath = value; PlayerPrefs.Unload(); } }
+
+        // What a UI text shows, rich-text tags taken out; null when it shows nothing.
+        public static string Shown(UI.Text t) =>
+            t.enabled && t.text != "" && t.gameObject.activeInHierarchy ? Regex.Replace(t.text, @"</?(b|i|color|size)(=[^>]*)?>", "") : null;
 
         public static void Press(KeyCode k) { if (Held.Add(k)) Down.Add(k); }
         public static void Release(KeyCode k) { Held.Remove(k); }

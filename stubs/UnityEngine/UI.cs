@@ -1,7 +1,6 @@
 // Stand-in for Unity's UI: canvas, graphics, text, buttons, layout and the event system. Nothing is
 // laid out or drawn; the player and the tests read the texts and invoke the buttons.
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 
 namespace UnityEngine.Events
 {
@@ -74,9 +73,6 @@ namespace UnityEngine.UI
         public bool supportRichText = true;
         public HorizontalWrapMode horizontalOverflow;
         public VerticalWrapMode verticalOverflow;
-
-        // The text as shown: rich-text tags are markup, not letters.
-        internal static string Plain(string s) => Regex.Replace(s, @"</?(b|i|color|size)(=[^>]*)?>", "");
     }
     public class Image : Graphic { }
     public class RawImage : Graphic { public Texture texture; }
