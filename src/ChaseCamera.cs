@@ -55,11 +55,12 @@ namespace HypercarX
                 default: // cinematic film camera
                     cineTimer -= Time.deltaTime;
                     // A new vantage is picked every 4 s or whenever the car gets more than 70 m
-                    // away. It is placed ahead of the car, farther at speed, on a random side.
+                    // away. It is placed ahead of the car, farther at speed but within 60 m so that
+                    // it starts inside those 70 m, on a random side.
                     if (cineTimer <= 0f || (cinePoint - target.position).magnitude > 70f)
                     {
                         Vector3 across = Vector3.Cross(Vector3.up, fwd);
-                        cinePoint = target.position + fwd * (25f + speed * 0.8f)
+                        cinePoint = target.position + fwd * Mathf.Min(25f + speed * 0.8f, 60f)
                             + across * (Random.value > 0.5f ? 9f : -9f) + Vector3.up * (1f + Random.value * 4f);
                         cineTimer = 4f;
                     }

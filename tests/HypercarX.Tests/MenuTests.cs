@@ -17,9 +17,17 @@ namespace HypercarX.Tests
             var drivers = Object.FindObjectsByType<AIDriver>(FindObjectsSortMode.None);
             Assert.Equal(3, drivers.Length);
             var start = drivers[0].transform.position;
-            Game.Do("wait 6");
-            Assert.True(Vector3.Distance(start, drivers[0].transform.position) > 50f);
             var cam = Object.FindFirstObjectByType<ChaseCamera>();
+            // The leader passes 55 m/s on the straight; the film camera still holds each vantage.
+            int moves = 0;
+            for (int i = 0; i < 360; i++)
+            {
+                var p = cam.transform.position;
+                Game.Do("wait 0.0167");
+                if (Vector3.Distance(p, cam.transform.position) > 0.01f) moves++;
+            }
+            Assert.InRange(moves, 1, 5);
+            Assert.True(Vector3.Distance(start, drivers[0].transform.position) > 50f);
             Assert.Equal(3, cam.mode);
             Assert.Equal(drivers[0].transform, cam.target);
         }
