@@ -753,7 +753,7 @@ namespace HypercarX
         // ------------------------------------------------------------- update
         private void Update()
         {
-            if (Input.GetKeyDown(KeyCode.Escape) && mode != Mode.Menu) SetPaused(!paused);
+            if (Input.GetKeyDown(KeyCode.Escape) && mode != Mode.Menu) { SetPaused(!paused); if (!paused) HideMenus(); }
             if (toast && Time.unscaledTime > toastUntil) toast.text = "";
             // While paused or in the menu, input and HUD are skipped but the minimap still
             // redraws.
@@ -1392,7 +1392,7 @@ namespace HypercarX
             Btn(c, "UNITS: " + (units == 0 ? "km/h" : "mph"), () => { units = 1 - units; SaveSettings(); ShowSettings(); }, 72);
             Btn(c, "GRAPHICS: " + (quality == 0 ? "Fast (mobile)" : "High"), () => { quality = 1 - quality; SaveSettings(); ApplyQuality(); ShowSettings(); }, 72);
             Btn(c, "SOUND: " + (sound ? "On" : "Off"), () => { sound = !sound; SaveSettings(); ApplyQuality(); ShowSettings(); }, 72);
-            Btn(c, "BACK", ShowMain, 72);
+            Btn(c, "BACK", () => { if (paused) SetPaused(true); else ShowMain(); }, 72);
         }
 
         private void ShowResults(string title, string body)

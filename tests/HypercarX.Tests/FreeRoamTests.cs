@@ -103,11 +103,14 @@ namespace HypercarX.Tests
             Game.Do("click RESUME", "wait 0.5");
             Assert.DoesNotContain("PAUSED", Game.Screen());
             Assert.NotEqual(p, car.transform.position);
+            Tap("Escape");
+            Tap("Escape");
+            Assert.DoesNotContain("PAUSED", Game.Screen());
 
             Game.Do("press Escape", "wait 0.1", "release Escape", "click RESTART", "wait 0.5");
             Assert.True(Vector3.Distance(grid, Game.Car("P1").transform.position) < 0.5f);
             Assert.Contains("TOUCH CONTROLS: On", Game.Do("press Escape", "wait 0.1", "release Escape", "click SETTINGS", "screen"));
-            Game.Do("click BACK", "press Escape", "wait 0.1", "release Escape", "click MAIN MENU");
+            Game.Do("click BACK", "click MAIN MENU");
             Assert.Contains("HYPERCAR-X DRIVE", Game.Screen());
             Assert.Equal(3, Object.FindObjectsByType<AIDriver>(FindObjectsSortMode.None).Length);
         }

@@ -63,7 +63,7 @@ namespace HypercarX.Tests
 
             Game.Do("press Escape", "wait 0.1", "release Escape", "click SETTINGS", "click SOUND", "click LAPS");
             Assert.Equal(1f, AudioListener.volume);
-            Assert.Contains("1 laps", Game.Do("click BACK", "click SINGLE PLAYER", "screen"));
+            Assert.Contains("1 laps", Game.Do("click BACK", "click MAIN MENU", "click SINGLE PLAYER", "screen"));
         }
 
         [Fact]
