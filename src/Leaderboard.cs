@@ -32,9 +32,10 @@ namespace HypercarX
             // time already exists; entries with equal times keep no fixed order because the sort
             // is unstable.
             int rank = Top(mode, 100).IndexOf(e) + 1;
-            // Only this mode's list is trimmed to ten; other modes are left alone. Top re-sorts
-            // for each entry, so the cost grows with the square of the list length.
-            S.s.RemoveAll(x => x.mode == mode && Top(mode, 100).IndexOf(x) >= 10);
+            // Only this mode's list is trimmed to ten; other modes are left alone. The ten are
+            // taken first, as RemoveAll moves entries while it runs.
+            var top = Top(mode, 10);
+            S.s.RemoveAll(x => x.mode == mode && !top.Contains(x));
             PlayerPrefs.SetString(Key, JsonUtility.ToJson(S)); PlayerPrefs.Save();
             // The new entry may already be trimmed at this point, but its rank was taken before
             // that, so any rank above ten is reported as 0.

@@ -96,7 +96,7 @@ namespace HypercarX.Tests
         public void LeaderboardAddRanksWithinItsModeAndKeepsTen()
         {
             Game.Start();
-            string mode = "Test" + Guid.NewGuid(), other = "Other" + Guid.NewGuid();
+            string mode = "Test" + Guid.NewGuid(), other = "Other" + Guid.NewGuid(), slowFirst = "Slow" + Guid.NewGuid();
             Assert.Equal(1, Leaderboard.Add(other, "P1", "car", 50f));
             for (int i = 0; i < 10; i++) Assert.Equal(i + 1, Leaderboard.Add(mode, "P1", "car", 10f + i));
             Assert.Equal(0, Leaderboard.Add(mode, "P2", "car", 30f));
@@ -107,6 +107,11 @@ namespace HypercarX.Tests
             Assert.Equal(18f, top[9].time);
             Assert.Equal(3, Leaderboard.Top(mode, 3).Count);
             Assert.Single(Leaderboard.Top(other, 100));
+
+            // Stored 59, 50, 58, 51 ... 54: the one to trim is not the last in the list.
+            for (int i = 0; i < 10; i++) Leaderboard.Add(slowFirst, "P1", "car", i % 2 == 0 ? 59f - i / 2 : 50f + i / 2);
+            Assert.Equal(1, Leaderboard.Add(slowFirst, "P2", "car", 1f));
+            Assert.Equal(new[] { 1f, 50f, 51f, 52f, 53f, 54f, 55f, 56f, 57f, 58f }, Leaderboard.Top(slowFirst, 100).ConvertAll(e => e.time));
         }
 
         [Fact]
