@@ -372,11 +372,12 @@ namespace HypercarX
             {
                 float t = i / (float)rate;
                 // 220 Hz fits exactly 220 times into the one-second clip, so the sine at f0 and
-                // the one at 2·f0 both join seamlessly at the loop.
+                // the one at 2·f0 both join seamlessly at the loop; the detuned third is rounded
+                // to whole hertz so that it joins too.
                 float f0 = 220f; // loop period divides len exactly
                 float v = 0.5f * Mathf.Sin(2 * Mathf.PI * f0 * t)
                         + 0.25f * Mathf.Sin(2 * Mathf.PI * f0 * 2 * t)
-                        + 0.12f * Mathf.Sin(2 * Mathf.PI * f0 * 3.01f * t)
+                        + 0.12f * Mathf.Sin(2 * Mathf.PI * Mathf.RoundToInt(f0 * 3.01f) * t)
                         + 0.08f * Mathf.Sin(345.5752f * t);
                 v += ((float)rnd.NextDouble() - 0.5f) * 0.05f;
                 d[i] = v * 0.6f;

@@ -148,7 +148,7 @@ namespace HypercarX
             // 26.82 m/s is 60 mph. The first term is the time at grip-limited acceleration, mu
             // times g. If power runs out first, 0.6 times the extra energy-based time is added;
             // the max keeps that extra at zero when grip is the limit.
-            float zero60 = 26.82f / a0 + Mathf.Max(0, (26.82f * 26.82f / 2f / (hp / s.mass) - 26.82f * 26.82f / (2f * a0))) * 0.6f;
+            float zero60 = 26.82f / a0 + Mathf.Max(0, (26.82f * 26.82f / 2f / (hp / s.mass) - 26.82f / a0)) * 0.6f;
             // Top speed: drag balance.
             float lo = 1f, hi = 200f;
             // Sixty bisection steps on 1 to 200 m/s find the speed where wheel power equals drag

@@ -369,9 +369,9 @@ public class World : MonoBehaviour {
             float a = i / 26f * Mathf.PI * 2f, d = 900f + (float)rnd.NextDouble() * 250f;
             GameObject hill = GameObject.CreatePrimitive(PrimitiveType.Sphere);
             Destroy(hill.GetComponent<Collider>());
-            float w = 220f + (float)rnd.NextDouble() * 260f;
-            hill.transform.position = new Vector3(Mathf.Cos(a) * d, -w * 0.25f, Mathf.Sin(a) * d);
-            hill.transform.localScale = new Vector3(w, w * (0.35f + (float)rnd.NextDouble() * 0.3f), w);
+            float w = 220f + (float)rnd.NextDouble() * 260f, h = w * (0.35f + (float)rnd.NextDouble() * 0.3f);
+            hill.transform.position = new Vector3(Mathf.Cos(a) * d, -h * 0.25f, Mathf.Sin(a) * d);
+            hill.transform.localScale = new Vector3(w, h, w);
             hill.GetComponent<Renderer>().sharedMaterial = M("Hill");
             hill.GetComponent<Renderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         }
