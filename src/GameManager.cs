@@ -611,8 +611,7 @@ namespace HypercarX
         // --------------------------------------------------------------- views
         private View MakeView(Racer racer, Rect rect, int player)
         {
-            string camName = "Cam";
-            var go = new GameObject(camName + views.Count);
+            var go = new GameObject("Cam" + views.Count);
             var cam = go.AddComponent<Camera>();
             cam.rect = rect;
             cam.nearClipPlane = 0.1f;
@@ -631,8 +630,7 @@ namespace HypercarX
             var v = new View { cam = cam, cc = cc, racer = racer };
 
             // per-view HUD
-            string hudName = "HUD";
-            var hud = Rt(hudName + views.Count, hudRoot);
+            var hud = Rt("HUD" + views.Count, hudRoot);
             hud.anchorMin = new Vector2(rect.x, rect.y);
             hud.anchorMax = new Vector2(rect.x + rect.width, rect.y + rect.height);
             hud.offsetMin = hud.offsetMax = Vector2.zero;

@@ -93,7 +93,7 @@ namespace HypercarX
             // place.
             if (lap == null || lap.Count < 2) return;
             // A negative startTime holds the ghost at the first pose until a start is set.
-            float t; t = startTime < 0 ? 0 : Time.time - startTime;
+            float t = startTime < 0 ? 0 : Time.time - startTime;
             // Looping restarts from the current frame, so each loop begins exactly at the lap's
             // first sample.
             if (loop && t > lap.lapTime) { startTime = Time.time; t = 0f; }

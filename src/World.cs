@@ -113,8 +113,7 @@ public class World : MonoBehaviour {
         Strip("CurbL", l, 1.4f, 0.05f, M("Curb"), true, 0.5f);
         Strip("CurbR", rr, 1.4f, 0.05f, M("Curb"), true, 0.5f);
         // centre line
-        var cl = new List<Vector3>(track);
-        Strip("CentreLine", cl, 0.25f, 0.045f, M("Line"), true, 0.15f);
+        Strip("CentreLine", track, 0.25f, 0.045f, M("Line"), true, 0.15f);
 
         // start/finish
         Vector3 sf = track[0];
@@ -236,8 +235,7 @@ public class World : MonoBehaviour {
         for (int i = -40; i <= (int)(len + 360); i += 10) pts.Add(new Vector3(sx, 0, i));
         var road = Strip("DragStrip", pts, 18f, 0.03f, M("Asphalt"), false, 0.08f);
         road.AddComponent<MeshCollider>();
-        var lane = new List<Vector3>(pts);
-        Strip("DragLane", lane, 0.3f, 0.045f, M("Line"), false, 0.1f);
+        Strip("DragLane", pts, 0.3f, 0.045f, M("Line"), false, 0.1f);
 
         // Car starts 3.5 units left of the strip centre line and 2 units behind the start line at
         // z = 0.
@@ -314,7 +312,7 @@ public class World : MonoBehaviour {
         c.name = "Cone"; c.transform.position = p; c.transform.localScale = new Vector3(0.45f, 0.35f, 0.45f);
         c.GetComponent<Renderer>().sharedMaterial = M("Cone");
         Destroy(c.GetComponent<CapsuleCollider>());
-        var box = c.AddComponent<BoxCollider>();
+        c.AddComponent<BoxCollider>();
         var rb = c.AddComponent<Rigidbody>(); rb.mass = 3f;
     }
 
