@@ -804,7 +804,7 @@ namespace HypercarX
                     if (r.rec != null && r.player >= 0 && Time.time >= r.recNext)
                     {
                         r.rec.Add(r.car.transform);
-                        r.recNext = Time.time + 0.05f;
+                        r.recNext = Time.time + 1f / GhostLap.Hz;
                     }
                 }
                 if (mode == Mode.Drag) DragUpdate();
