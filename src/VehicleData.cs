@@ -155,7 +155,7 @@ namespace HypercarX
             // power; 0.6125 is half of the air density 1.225.
             for (int i = 0; i < 60; i++) { float mid = (lo + hi) / 2; float drag = 0.6125f * mid * mid * s.cd * s.area + s.crr * s.mass * g; if (hp > drag * mid) lo = mid; else hi = mid; }
             // Top speed is also capped by the motor's highest rpm through the gear ratio to wheel
-            // speed; with a 0.35 m radius and a gear of 10, that gives about 770 m/s.
+            // speed; with a 0.35 m radius and a gear of 10, that gives about 77 m/s.
             float topMs = Mathf.Min(lo, (s.rpmMax * 2 * Mathf.PI / 60f / s.gear) * s.radius);
             float fAero = 0.6125f * (250f / 3.6f) * (250f / 3.6f) * s.cl * s.area;
             // This is cornering grip in g at 69.4 m/s, with downforce adding to the weight on the
