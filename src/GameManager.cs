@@ -97,9 +97,9 @@ namespace HypercarX
             // -hxautotest, optionally followed by an output folder (default "."), runs the
             // scripted capture tour and then quits. It runs on a separate object so ClearSession's
             // StopAllCoroutines does not kill it.
-            int ai = System.Array.IndexOf(args, "-hxautotest");
-            if (ai >= 0) new GameObject("AutoTest").AddComponent<CoroutineRunner>()
-                .StartCoroutine(AutoTest(ai + 1 < args.Length ? args[ai + 1] : "."));
+            int flag = System.Array.IndexOf(args, "-hxautotest");
+            if (flag >= 0) new GameObject("AutoTest").AddComponent<CoroutineRunner>()
+                .StartCoroutine(AutoTest(flag + 1 < args.Length ? args[flag + 1] : "."));
         }
 
         // ------------------------------------------------------------- autotest
@@ -786,15 +786,14 @@ namespace HypercarX
             {
                 foreach (var r in racers)
                 {
-                    // This divides by the metres-per-second value of 1 mph, which gives mph, not
-                    // km/h. The zero60 and zero100 thresholds are therefore 60 and 100 mph,
-                    // matching the "0-60 mph" HUD labels. For example, a ForwardSpeed of 26.8 m/s
-                    // gives 60.
-                    float kmh = r.car.ForwardSpeed / 0.44704f;
+                    // This divides by the metres-per-second value of 1 mph, so the zero60 and
+                    // zero100 thresholds are 60 and 100 mph, matching the "0-60 mph" HUD labels.
+                    // For example, a ForwardSpeed of 26.8 m/s gives 60.
+                    float mph = r.car.ForwardSpeed / 0.44704f;
                     if (r.runStart > 0)
                     {
-                        if (r.zero60 < 0 && kmh >= 60f) r.zero60 = Time.time - r.runStart;
-                        if (r.zero100 < 0 && kmh >= 100f) r.zero100 = Time.time - r.runStart;
+                        if (r.zero60 < 0 && mph >= 60f) r.zero60 = Time.time - r.runStart;
+                        if (r.zero100 < 0 && mph >= 100f) r.zero100 = Time.time - r.runStart;
                     }
                     // In free roam, slowing below 1 km/h re-arms the 0-60 and 0-100 timers, so
                     // every standing start is measured again.
