@@ -183,17 +183,17 @@ namespace HypercarX
             ForwardSpeed = fwd; SpeedKmh = speed * 3.6f;
 
             float R = spec.radius;
-            // This is a force at the contact patch in newtons, not a torque. For example, 500 N·m
-            // × gear 9 × 0.92 / 0.35 m gives about 11.8 kN.
-            float tWheelLimit = spec.torque * spec.gear * ETA / R;
+            // The motor torque as a force at the contact patch in newtons. For example, 500 N·m ×
+            // gear 9 × 0.92 / 0.35 m gives about 11.8 kN.
+            float fTorqueLimit = spec.torque * spec.gear * ETA / R;
             // The speed is clamped to at least 1 m/s so the power limit stays finite at
             // standstill.
-            float tPowerLimit = spec.powerW * ETA / Mathf.Max(Mathf.Abs(fwd), 1f);
+            float fPowerLimit = spec.powerW * ETA / Mathf.Max(Mathf.Abs(fwd), 1f);
             // This is the road speed at rpmMax. For example, 20000 rpm → 2094 rad/s, divided by
             // gear 9 and times R 0.35 gives about 81 m/s (293 km/h).
             float vLimit = spec.rpmMax * 2f * Mathf.PI / 60f / spec.gear * R;
-            float tMax = Mathf.Min(tWheelLimit, tPowerLimit);
-            if (Mathf.Abs(fwd) >= vLimit) tMax = 0f;
+            float fMax = Mathf.Min(fTorqueLimit, fPowerLimit);
+            if (Mathf.Abs(fwd) >= vLimit) fMax = 0f;
             MotorRpm = Mathf.Abs(fwd) / R * spec.gear * 60f / (2f * Mathf.PI);
 
             float t = throttle;
@@ -202,7 +202,7 @@ namespace HypercarX
             else if (brake > 0.1f && fwd < 1f && throttle < 0.1f) { t = -0.35f * brake; braking = true; }
             // The force is converted back to wheel torque and split evenly across four driven
             // wheels.
-            float tTarget = t * tMax * R / 4f;
+            float tTarget = t * fMax * R / 4f;
 
             float decelTotal = (locked ? 1f : (braking ? 0f : brake)) * spec.mu * spec.mass * G * R;
             float bForce = decelTotal / 4f * 1.15f * spec.brakeScale;

@@ -144,16 +144,16 @@ namespace HypercarX
         {
             float g = 9.81f;
             float a0 = s.mu * g;
-            float hp = s.powerW * 0.92f; // wheel power
+            float wheelPower = s.powerW * 0.92f;
             // 26.82 m/s is 60 mph. The first term is the time at grip-limited acceleration, mu
             // times g. If power runs out first, 0.6 times the extra energy-based time is added;
             // the max keeps that extra at zero when grip is the limit.
-            float zero60 = 26.82f / a0 + Mathf.Max(0, (26.82f * 26.82f / 2f / (hp / s.mass) - 26.82f / a0)) * 0.6f;
+            float zero60 = 26.82f / a0 + Mathf.Max(0, (26.82f * 26.82f / 2f / (wheelPower / s.mass) - 26.82f / a0)) * 0.6f;
             // Top speed: drag balance.
             float lo = 1f, hi = 200f;
             // Sixty bisection steps on 1 to 200 m/s find the speed where wheel power equals drag
             // power; 0.6125 is half of the air density 1.225.
-            for (int i = 0; i < 60; i++) { float mid = (lo + hi) / 2; float drag = 0.6125f * mid * mid * s.cd * s.area + s.crr * s.mass * g; if (hp > drag * mid) lo = mid; else hi = mid; }
+            for (int i = 0; i < 60; i++) { float mid = (lo + hi) / 2; float drag = 0.6125f * mid * mid * s.cd * s.area + s.crr * s.mass * g; if (wheelPower > drag * mid) lo = mid; else hi = mid; }
             // Top speed is also capped by the motor's highest rpm through the gear ratio to wheel
             // speed; with a 0.35 m radius and a gear of 10, that gives about 77 m/s.
             float topMs = Mathf.Min(lo, (s.rpmMax * 2 * Mathf.PI / 60f / s.gear) * s.radius);
